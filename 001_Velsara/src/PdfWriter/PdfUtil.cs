@@ -1,0 +1,612 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.IO;
+using System.Reflection;
+using System.Diagnostics;
+using System.Globalization;
+using Microsoft.Win32;
+using System.Security.Cryptography;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+namespace Velsara.PdfWriter
+{
+    // This class contains miscellaneous Pdf utilities.
+    [ComVisible(false)]
+    public class PdfUtil
+    {
+        public static bool PrintFile(string fileName, string printerName)
+        {
+            // Prepare process object
+            Process p = new Process();
+            
+            // Setup for PrintTo verb
+            p.StartInfo.FileName = fileName;
+            p.StartInfo.Arguments = "\"" + printerName + "\"";
+            p.StartInfo.Verb = "printto"; // http://www.codeproject.com/KB/recipes/PrintPDFNET.aspx
+
+            // Print
+            p.Start();
+            
+            // Check the exit code
+            try
+            {
+                p.WaitForExit();
+
+                int exitCode = p.ExitCode;
+                bool printedOk = exitCode == 0;
+                return printedOk;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        public enum PrinterSelection
+        {
+            /// <summary>
+            /// Ask the user to select a target printer.
+            /// </summary>
+            Ask,
+
+            /// <summary>
+            /// Print the PDF without explicitly selecting the target printer.
+            /// </summary>
+            UseDefault,
+
+            /// <summary>
+            /// Print the PDF to a specific target printer, given by parameter printToPrinterName.
+            /// </summary>
+            Specific
+        }
+
+        /// <summary>
+        /// Prints the specified PDF in-place using Ghostscript.
+        /// The PDF printer itself is NOT used for this.
+        /// </summary>
+        public static void PrintPdf(
+            string pdfFileName,
+            PrinterSelection printerSelection,
+            string printToPrinterName,
+            string pdfPrinterName,
+            bool showProgress,
+            int bitsPerPixel,
+            string documentName,
+            int maxResolution,
+            int firstPage,
+            int lastPage,
+            int timeoutMilliseconds)
+        {
+            // Setup file names
+            string communicationFileName = null;
+            string printerCommandsFileName = null;
+            string gsArgFileName = null;
+            try
+            {
+                if (!File.Exists(pdfFileName))
+                {
+                    throw new FileNotFoundException(string.Format("Error in print PDF operation. The input file '{0}' was not found.", pdfFileName));
+                }
+
+                if (bitsPerPixel != 1 && bitsPerPixel != 4 && bitsPerPixel != 8 && bitsPerPixel != 24)
+                {
+                    throw new Exception(string.Format("The printer cannot use {0} bits per pixel. Valid values are 1, 4, 8, and 24.", bitsPerPixel));
+                }
+
+                string gsPath;
+                if (string.IsNullOrEmpty(pdfPrinterName))
+                {
+                    // Find Ghostscript relative to the current assembly
+                    string pdfDll = Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName;
+                    gsPath = Path.GetDirectoryName(pdfDll);
+                }
+                else
+                {
+                    // Find Ghostscript relative to the driver
+                    gsPath = GetPrinterAppFolder(pdfPrinterName);
+                }
+
+                string gsExe;
+                int gsMajor, gsMinor;
+                if(!PdfInternal.Ghostscript.GetGhostscriptExecutable(gsPath, out gsExe, out gsMajor, out gsMinor))
+                {
+                    throw new Exception("Unable to locate Ghostscript. Reinstalling the PDF Printer may resolve this problem.");
+                }
+
+                communicationFileName = Path.GetTempFileName();
+                printerCommandsFileName = Path.GetTempFileName();
+                gsArgFileName = Path.GetTempFileName();
+
+                // Create the device settings for the GS printer
+                StringBuilder printerCommandsBuilder = new StringBuilder();
+                printerCommandsBuilder.AppendLine("mark");
+                switch (printerSelection)
+                {
+                    case PrinterSelection.UseDefault:
+                        printerCommandsBuilder.AppendLine("  /QueryUser 3");
+                        break;
+                    case PrinterSelection.Specific:
+                        // Direct the output to the specific printer
+                        printerCommandsBuilder.AppendLine("  /OutputFile " + PdfInternal.PostScript.EncodePostscript("%printer%" + printToPrinterName, false));
+                        break;
+                    case PrinterSelection.Ask:
+                        break;
+                }
+                // Show canceling progress dialog?
+                if (showProgress)
+                {
+                    printerCommandsBuilder.AppendLine("  /NoCancel false");
+                }
+                else
+                {
+                    printerCommandsBuilder.AppendLine("  /NoCancel true");
+                }
+                // Set bit depth to something GDI printers usually can handle.
+                printerCommandsBuilder.AppendLine("  /BitsPerPixel " + bitsPerPixel.ToString(CultureInfo.InvariantCulture));
+                // Set a userfriendly document name shown in spooler
+                // http://pages.cs.wisc.edu/~ghost/doc/AFPL/8.71/Devices.htm
+                printerCommandsBuilder.AppendLine("  /UserSettings << /DocumentName  " + PdfInternal.PostScript.EncodePostscript(documentName, false) + " /MaxResolution " + maxResolution.ToString(CultureInfo.InvariantCulture) + " >>");
+                printerCommandsBuilder.AppendLine("  (mswinpr2) finddevice");
+                printerCommandsBuilder.AppendLine("  putdeviceprops");
+                printerCommandsBuilder.AppendLine("setdevice");
+                System.IO.File.WriteAllText(printerCommandsFileName, printerCommandsBuilder.ToString());
+
+                // http://pages.cs.wisc.edu/~ghost/doc/AFPL/8.54/Use.htm
+
+                // Build arg file
+                StringBuilder argsBuilder = new StringBuilder();
+                argsBuilder.AppendLine("-q");
+                argsBuilder.AppendLine("-dNOPAUSE");
+                argsBuilder.AppendLine("-dBATCH");
+                if (firstPage < 1)
+                {
+                    firstPage = 1;
+                }
+                argsBuilder.AppendLine("-dFirstPage#" + firstPage.ToString(CultureInfo.InvariantCulture));
+                if (lastPage > 0)
+                {
+                    argsBuilder.AppendLine("-dLastPage#" + lastPage.ToString(CultureInfo.InvariantCulture));
+                }
+                argsBuilder.AppendLine("-sstdout#\"" + PdfInternal.WindowsApi.GetShortPath(communicationFileName) + "\""); // Redirect Ghostscript output to the communication file
+                argsBuilder.AppendLine("\"" + PdfInternal.WindowsApi.GetShortPath(printerCommandsFileName) + "\""); // apply printer commands...
+                argsBuilder.AppendLine("\"" + PdfInternal.WindowsApi.GetShortPath(pdfFileName) + "\""); // ...to this PDF file
+
+                System.IO.File.WriteAllText(gsArgFileName, argsBuilder.ToString());
+                
+                // Setup Ghostscript process
+                ProcessStartInfo RunGSPS = new ProcessStartInfo(
+                    gsExe, "@\"" + PdfInternal.WindowsApi.GetShortPath(gsArgFileName) + "\"");
+                RunGSPS.CreateNoWindow = false;
+                RunGSPS.WindowStyle = ProcessWindowStyle.Hidden;
+                RunGSPS.WorkingDirectory = Path.GetDirectoryName(gsExe);
+
+                // Execute
+                Process process = Process.Start(RunGSPS);
+                if (!process.WaitForExit(timeoutMilliseconds))
+                {
+                    throw new TimeoutException(string.Format("Print PDF operation timed out after {0} milliseconds.", timeoutMilliseconds));
+                }
+                // Check for abnormal termination
+                if (process.ExitCode != 0)
+                {
+                    string errorDesc = "An error occured while running Ghostscript.";
+                    if (File.Exists(communicationFileName))
+                    {
+                        string gsOut = File.ReadAllText(communicationFileName);
+                        errorDesc += " Details: " + gsOut;
+                    }
+                    throw new Exception(errorDesc);
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new Exception("Print PDF operation failed." + Environment.NewLine + ex.Message);
+            }
+            finally
+            {
+                // Clean up temporary files
+                if (!string.IsNullOrEmpty(communicationFileName) && File.Exists(communicationFileName))
+                {
+                    File.Delete(communicationFileName);
+                }
+                if (!string.IsNullOrEmpty(printerCommandsFileName) && File.Exists(printerCommandsFileName))
+                {
+                    File.Delete(printerCommandsFileName);
+                }
+                if (!string.IsNullOrEmpty(gsArgFileName) && File.Exists(gsArgFileName))
+                {
+                    File.Delete(gsArgFileName);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Waits for the file to appear and to be released by its writer.
+        /// </summary>
+        public static bool WaitForFile(string path, int timeoutMilliseconds)
+        {
+            // Wait for output file creation...
+            DateTime startDateTime = DateTime.Now;
+            while(DateTime.Now - startDateTime < new TimeSpan(0, 0, 0, 0, (int)timeoutMilliseconds)
+                && !File.Exists(path))
+            {
+                // Give the thread some time
+                Thread.Sleep(100);
+            }
+            // Wait for output file release (==complete)...
+            bool inUse = false;
+            if (File.Exists(path))
+            {
+                do
+                {
+                    inUse = false;
+                    try
+                    {
+                        FileStream test = File.Open(path, FileMode.Open, FileAccess.Write, FileShare.None);
+                        test.Close();
+                    }
+                    catch
+                    {
+                        inUse = true;
+                        // Give the thread some time
+                        Thread.Sleep(100);
+                    }
+                } while (inUse && (DateTime.Now - startDateTime < new TimeSpan(0, 0, 0, 0, (int)timeoutMilliseconds) && File.Exists(path)));
+            }
+
+            bool fileOK = File.Exists(path) && !inUse;
+
+            return fileOK;
+        }
+
+        /// <summary>
+        /// Returns the printer application folder from registry.
+        /// </summary>
+        public static string GetPrinterAppFolder(string printerName)
+        {
+            return GetRegistrySetting("AppFolder", printerName);
+        }
+
+        /// <summary>
+        /// Returns the 'settingName' from the PDF Printer's registry entry.
+        /// </summary>
+        public static string GetRegistrySetting(string settingName, string printerName)
+        {
+            string printerSetting = "";
+            RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Print\Printers\" + printerName);
+            if (rk != null)
+            {
+                printerSetting = rk.GetValue(settingName, "").ToString();
+            }
+            return printerSetting;
+        }
+
+        /// <summary>
+        /// Returns the version info of the printer. Use this function
+        /// and check the File Version property to get the printer version.
+        /// </summary>
+        public static FileVersionInfo GetPrinterVersionInfo(string printerName)
+        {
+            string appFolderPath = GetPrinterAppFolder(printerName);
+
+            if (string.IsNullOrEmpty(appFolderPath))
+            {
+                throw new Exception(string.Format(CultureInfo.CurrentCulture, "Unable to determine the application folder of the printer '{0}'. Reinstalling the printer using the setup program may fix the problem.", printerName));
+            }
+
+            appFolderPath = appFolderPath.TrimEnd(new char[1] { '\\' });
+            appFolderPath += "\\gui.exe";
+
+            FileVersionInfo fileVersion = null;
+            if (File.Exists(appFolderPath))
+            {
+                fileVersion = FileVersionInfo.GetVersionInfo(appFolderPath);
+            }
+            else
+            {
+                throw new Exception(string.Format(CultureInfo.CurrentCulture, "Unable to determine the application folder. The file '{0}' was not found. Reinstalling the printer using the setup program may fix the problem.", appFolderPath));
+            }
+
+            return fileVersion;
+        }
+
+        /// <summary>
+        /// Returns the printer version or an empty string if the version cannot be determined.
+        /// </summary>
+        public static string GetPrinterVersion(string printerName)
+        {
+            FileVersionInfo fileVersionInfo = GetPrinterVersionInfo(printerName);
+            if (fileVersionInfo == null)
+            {
+                return "";
+            }
+            return fileVersionInfo.FileVersion;
+        }
+
+        public static string DefaultPrinterName
+        {
+            get
+            {
+                return "VELSARA PDF Printer";
+            }
+        }
+
+        /// <summary>
+        /// Merges the specified input files into an output file appended in order. The operation is done using the printer 'printerName'. If the printer name is empty Ghostscript is located relative to the current assembly.
+        /// </summary>
+        public static void Merge(string[] inputFileNames, string outputFileName, string printerName, int timeoutMilliseconds)
+        {
+            // First of all, validate the file names to error early.
+            foreach (string inputFileName in inputFileNames)
+            {
+                if (!File.Exists(inputFileName))
+                {
+                    throw new FileNotFoundException(string.Format("Error in merge operation. The input file '{0}' was not found.", inputFileName));
+                }
+            }
+
+            string gsPath;
+            if (string.IsNullOrEmpty(printerName))
+            {
+                // Find Ghostscript relative to the current assembly
+                string pdfDll = Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName;
+                gsPath = Path.GetDirectoryName(pdfDll);
+            }
+            else
+            {
+                // Find Ghostscript relative to the driver
+                gsPath = GetPrinterAppFolder(printerName);
+            }
+
+            string gsExe;
+            int gsMajor, gsMinor;
+            if (!PdfInternal.Ghostscript.GetGhostscriptExecutable(gsPath, out gsExe, out gsMajor, out gsMinor))
+            {
+                throw new Exception("Unable to locate Ghostscript. Reinstalling the PDF Printer may resolve this problem.");
+            }
+
+            // Setup file names
+            string communicationFileName = Path.GetTempFileName();
+            string gsArgFileName = Path.GetTempFileName();
+            string gsOutputFileName = Path.GetTempFileName();
+            try
+            {
+                // Build arg file
+                StringBuilder argsBuilder = new StringBuilder();
+                argsBuilder.AppendLine("-q");
+                argsBuilder.AppendLine("-dNOPAUSE");
+                argsBuilder.AppendLine("-dBATCH");
+                argsBuilder.AppendLine("-sstdout#\"" + PdfInternal.WindowsApi.GetShortPath(communicationFileName) + "\""); // Redirect Ghostscript output to the communication file
+                argsBuilder.AppendLine("-sDEVICE#pdfwrite");
+                argsBuilder.AppendLine("-sOutputFile#\"" + PdfInternal.WindowsApi.GetShortPath(gsOutputFileName) + "\"");
+                argsBuilder.AppendLine("-c");
+                argsBuilder.AppendLine(".setpdfwrite");
+                argsBuilder.AppendLine("-f");
+                argsBuilder.AppendLine("-q");
+                foreach(string inputFileName in inputFileNames)
+                {
+                    argsBuilder.AppendLine("\"" + PdfInternal.WindowsApi.GetShortPath(inputFileName) + "\"");
+                }
+
+                File.WriteAllText(gsArgFileName, argsBuilder.ToString());
+
+                // Setup Ghostscript process
+                ProcessStartInfo RunGSPS = new ProcessStartInfo(
+                    gsExe, "@\"" + gsArgFileName + "\"");
+                RunGSPS.CreateNoWindow = false;
+                RunGSPS.WindowStyle = ProcessWindowStyle.Hidden;
+                RunGSPS.WorkingDirectory = Path.GetDirectoryName(gsExe);
+
+                // Execute
+                Process process = Process.Start(RunGSPS);
+                if (!process.WaitForExit(timeoutMilliseconds))
+                {
+                    throw new TimeoutException(string.Format("Merge operation timed out after {0} milliseconds.", timeoutMilliseconds));
+                }
+                File.Copy(gsOutputFileName, outputFileName, true);
+            }
+            catch (Exception ex)
+            {
+                throw new Exception("Merge operation failed.", ex);
+            }
+            finally
+            {
+                if (File.Exists(communicationFileName))
+                {
+                    File.Delete(communicationFileName);
+                }
+
+                if (File.Exists(gsArgFileName))
+                {
+                    File.Delete(gsArgFileName);
+                }
+
+                if (File.Exists(gsOutputFileName))
+                {
+                    File.Delete(gsOutputFileName);
+                }
+            }
+        }
+        public static void Linearize(string inputFileName, string outputFileName, string printerName)
+        {
+            Linearize(inputFileName, outputFileName, printerName, int.MaxValue);
+        }
+        public static void Linearize(string inputFileName, string outputFileName, string printerName, int timeoutMilliseconds)
+        {
+            // First of all, validate the file names to error early.
+            if (!File.Exists(inputFileName))
+            {
+                throw new FileNotFoundException(string.Format("Error in linearize operation. The input file '{0}' was not found.", inputFileName));
+            }
+
+            string gsPath;
+            if (string.IsNullOrEmpty(printerName))
+            {
+                // Find Ghostscript relative to the current assembly
+                string pdfDll = Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName;
+                gsPath = Path.GetDirectoryName(pdfDll);
+            }
+            else
+            {
+                // Find Ghostscript relative to the driver
+                gsPath = GetPrinterAppFolder(printerName);
+            }
+
+            string gsExe;
+            int gsMajor, gsMinor;
+            if (!PdfInternal.Ghostscript.GetGhostscriptExecutable(gsPath, out gsExe, out gsMajor, out gsMinor))
+            {
+                throw new Exception("Unable to locate Ghostscript. Reinstalling the PDF Printer may resolve this problem.");
+            }
+
+            // Setup file names
+            string communicationFileName = Path.GetTempFileName();
+            string cmdFileName = Path.GetTempFileName();
+            try
+            {
+                // Build arg file
+                StringBuilder argsBuilder = new StringBuilder();
+                argsBuilder.AppendLine("-q");
+                argsBuilder.AppendLine("-dNOPAUSE");
+                
+                // No output since this isn't a page interpreter.
+                // 'Interpreting' the 'pdfopt.ps' in the built in search path is enough.
+                argsBuilder.AppendLine("-dNODISPLAY");
+
+                // Will exit the process after the optimization.
+                argsBuilder.AppendLine("-dBATCH");
+
+                argsBuilder.AppendLine("-dSAFER");
+                argsBuilder.AppendLine("-dDELAYSAFER");
+                argsBuilder.AppendLine("-sstdout#\"" + communicationFileName + "\""); // Redirect Ghostscript output to the communication file
+
+                argsBuilder.AppendLine("-q");
+                argsBuilder.AppendLine("\"" + inputFileName + "\"");
+                argsBuilder.AppendLine("--");
+                argsBuilder.AppendLine("pdfopt.ps");
+                argsBuilder.AppendLine("\"" + inputFileName + "\"");
+                argsBuilder.AppendLine("\"" + outputFileName + "\"");
+
+                // Write args file
+                TextWriter tw = new StreamWriter(cmdFileName);
+                tw.Write(argsBuilder.ToString());
+                tw.Close();
+
+                // Setup Ghostscript process
+                ProcessStartInfo RunGSPS = new ProcessStartInfo(
+                    gsExe, "@\"" + cmdFileName + "\"");
+                // Configure process
+                RunGSPS.CreateNoWindow = false;
+                RunGSPS.WindowStyle = ProcessWindowStyle.Hidden;
+                RunGSPS.WorkingDirectory = Path.GetDirectoryName(gsExe);
+
+                Process process = Process.Start(RunGSPS);
+                if (!process.WaitForExit(timeoutMilliseconds))
+                {
+                    throw new TimeoutException(string.Format("Linearize operation timed out after {0} milliseconds.", timeoutMilliseconds));
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new Exception("Linearize operation failed.", ex);
+            }
+            finally
+            {
+                try
+                {
+                    File.Delete(communicationFileName);
+                    File.Delete(cmdFileName);
+                }
+                catch (IOException)
+                {
+                    // Ghostscript may still hold the files
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
+            }
+        }
+
+        /// <summary>
+        /// Returns an array of all installed compatible PDF printers.
+        /// </summary>
+        public static string[] GetCompatiblePrinters()
+        {
+            List<string> availablePrinters = new List<string>();
+
+            RegistryKey rk = Registry.LocalMachine;
+            rk = rk.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Print\Printers");
+            string[] subKeys = rk.GetSubKeyNames(); // gets all printers
+
+            foreach (string printerName in subKeys)
+            {
+                RegistryKey rk2 = Registry.LocalMachine;
+                rk2 = rk2.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Print\Printers\" + printerName);
+                string portValue = "";
+                try
+                {
+                    portValue = rk2.GetValue("Port").ToString();
+                }
+                catch (NullReferenceException) { } // thrown if the port value is not present in registry
+                if (portValue == "VELSARA")
+                {
+                    availablePrinters.Add(printerName);
+                }
+            }
+
+            return availablePrinters.ToArray();
+        }
+
+        // Placeholder: set the application's own entropy bytes. Changing them makes existing encrypted settings unreadable.
+        private static readonly byte[] ADITIONALENTROPY = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+        private const string ENCRYPTED_PREFIX = "ENCRYPTED=";
+
+        /// <summary>
+        /// Encrypts the specified input using DPAPI (see http://msdn.microsoft.com/en-us/library/ms995355.aspx on how the Win32 DPAPI works).
+        /// </summary>
+        public static string EncryptSetting(string input)
+        {
+            if (string.IsNullOrEmpty(input))
+            {
+                return "";
+            }
+
+            byte[] clearBytes = Encoding.Unicode.GetBytes(input);
+            byte[] encryptedBytes = ProtectedData.Protect(clearBytes, ADITIONALENTROPY, DataProtectionScope.CurrentUser);
+            string encryptedHex = ENCRYPTED_PREFIX + Convert.ToBase64String(encryptedBytes);
+            return encryptedHex;
+        }
+
+        /// <summary>
+        /// Decrypts the specified input.
+        /// </summary>
+        public static string DecryptSetting(string input)
+        {
+            if (string.IsNullOrEmpty(input))
+            {
+                return "";
+            }
+
+            if (!input.StartsWith(ENCRYPTED_PREFIX))
+            {
+                // Not encrypted = raw plain text.
+                return input;
+            }
+
+            // Skip the prefix
+            input = input.Substring(ENCRYPTED_PREFIX.Length);
+
+            if (string.IsNullOrEmpty(input))
+            {
+                return "";
+            }
+
+            byte[] encryptedBytes = Convert.FromBase64String(input);
+            byte[] clearBytes = ProtectedData.Unprotect(encryptedBytes, ADITIONALENTROPY, DataProtectionScope.CurrentUser);
+            string clear = Encoding.Unicode.GetString(clearBytes);
+            return clear;
+        }
+    }
+}
