@@ -169,7 +169,7 @@ namespace Velsara.PdfWriter
                 {
                     argsBuilder.AppendLine("-dLastPage#" + lastPage.ToString(CultureInfo.InvariantCulture));
                 }
-                argsBuilder.AppendLine("-sstdout#\"" + PdfInternal.WindowsApi.GetShortPath(communicationFileName) + "\""); // Redirect Ghostscript output to the communication file
+                argsBuilder.AppendLine("-sstdout=\"" + PdfInternal.WindowsApi.GetShortPath(communicationFileName) + "\""); // Redirect Ghostscript output to the communication file
                 argsBuilder.AppendLine("\"" + PdfInternal.WindowsApi.GetShortPath(printerCommandsFileName) + "\""); // apply printer commands...
                 argsBuilder.AppendLine("\"" + PdfInternal.WindowsApi.GetShortPath(pdfFileName) + "\""); // ...to this PDF file
 
@@ -378,12 +378,9 @@ namespace Velsara.PdfWriter
                 argsBuilder.AppendLine("-q");
                 argsBuilder.AppendLine("-dNOPAUSE");
                 argsBuilder.AppendLine("-dBATCH");
-                argsBuilder.AppendLine("-sstdout#\"" + PdfInternal.WindowsApi.GetShortPath(communicationFileName) + "\""); // Redirect Ghostscript output to the communication file
+                argsBuilder.AppendLine("-sstdout=\"" + PdfInternal.WindowsApi.GetShortPath(communicationFileName) + "\""); // Redirect Ghostscript output to the communication file
                 argsBuilder.AppendLine("-sDEVICE#pdfwrite");
-                argsBuilder.AppendLine("-sOutputFile#\"" + PdfInternal.WindowsApi.GetShortPath(gsOutputFileName) + "\"");
-                argsBuilder.AppendLine("-c");
-                argsBuilder.AppendLine(".setpdfwrite");
-                argsBuilder.AppendLine("-f");
+                argsBuilder.AppendLine("-sOutputFile=\"" + PdfInternal.WindowsApi.GetShortPath(gsOutputFileName) + "\"");
                 argsBuilder.AppendLine("-q");
                 foreach(string inputFileName in inputFileNames)
                 {
@@ -470,24 +467,20 @@ namespace Velsara.PdfWriter
                 StringBuilder argsBuilder = new StringBuilder();
                 argsBuilder.AppendLine("-q");
                 argsBuilder.AppendLine("-dNOPAUSE");
-                
-                // No output since this isn't a page interpreter.
-                // 'Interpreting' the 'pdfopt.ps' in the built in search path is enough.
-                argsBuilder.AppendLine("-dNODISPLAY");
 
                 // Will exit the process after the optimization.
                 argsBuilder.AppendLine("-dBATCH");
 
                 argsBuilder.AppendLine("-dSAFER");
                 argsBuilder.AppendLine("-dDELAYSAFER");
-                argsBuilder.AppendLine("-sstdout#\"" + communicationFileName + "\""); // Redirect Ghostscript output to the communication file
+                argsBuilder.AppendLine("-sstdout=\"" + communicationFileName + "\""); // Redirect Ghostscript output to the communication file
 
+                // pdfwrite writes a linearized copy of the input.
+                argsBuilder.AppendLine("-sDEVICE=pdfwrite");
+                argsBuilder.AppendLine("-dFastWebView");
+                argsBuilder.AppendLine("-sOutputFile=\"" + outputFileName + "\"");
                 argsBuilder.AppendLine("-q");
                 argsBuilder.AppendLine("\"" + inputFileName + "\"");
-                argsBuilder.AppendLine("--");
-                argsBuilder.AppendLine("pdfopt.ps");
-                argsBuilder.AppendLine("\"" + inputFileName + "\"");
-                argsBuilder.AppendLine("\"" + outputFileName + "\"");
 
                 // Write args file
                 TextWriter tw = new StreamWriter(cmdFileName);
