@@ -35,7 +35,7 @@ namespace Velsara.Tests
                 ps += "72 720 moveto (" + text + ") show showpage\n";
             }
             File.WriteAllText(fileName + ".ps", ps);
-            Run("gs", "-q -dNOPAUSE -dBATCH -dSAFER -sDEVICE=pdfwrite -sOutputFile=\"" + fileName + "\" \"" + fileName + ".ps\"");
+            Run("gs", "-q -dNOPAUSE -dBATCH -dSAFER -sPAPERSIZE=letter -sDEVICE=pdfwrite -sOutputFile=\"" + fileName + "\" \"" + fileName + ".ps\"");
             return fileName;
         }
 
