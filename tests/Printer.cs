@@ -16,6 +16,10 @@ namespace Velsara.Tests
 
         static Printer()
         {
+            if (Type.GetType("Mono.Runtime") != null && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")))
+            {
+                throw new InvalidOperationException("Run the tests with MONO_REGISTRY_PATH set to a folder of the run's own (README).");
+            }
             PrinterInstallation.Install(Path.Combine(Folder, "app"), Name);
         }
 

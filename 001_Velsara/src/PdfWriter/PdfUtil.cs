@@ -9,12 +9,14 @@ using Microsoft.Win32;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.Threading;
+using iTextSharp.text.pdf;
+using Org.BouncyCastle.Pkcs;
 
 namespace Velsara.PdfWriter
 {
     // This class contains miscellaneous Pdf utilities.
     [ComVisible(false)]
-    public class PdfUtil
+    public class PdfUtil : IPdfUtil
     {
         public static bool PrintFile(string fileName, string printerName)
         {
@@ -552,6 +554,59 @@ namespace Velsara.PdfWriter
             return availablePrinters.ToArray();
         }
 
+        /// <summary>
+        /// Signs the input PDF into the output PDF with the certificate and private key of the
+        /// .pfx file. With displaySignature the signature shows in the rectangle (signLLX, signLLY)
+        /// to (signRUX, signRUY), in points, on page signPage; else it is invisible.
+        /// </summary>
+        public static void SignPdf(string printerName, string inputFileName, string outputFileName, string certificateFileName,
+                string certificatePassword, string signReason, string signContact, string signLocation, bool displaySignature,
+                float signLLX, float signLLY, float signRUX, float signRUY, int signPage)
+        {
+            Pkcs12Store store = new Pkcs12StoreBuilder().Build();
+            using (FileStream certificateStream = File.OpenRead(certificateFileName))
+            {
+                store.Load(certificateStream, certificatePassword.ToCharArray());
+            }
+            string alias = null;
+            foreach (string name in store.Aliases)
+            {
+                if (alias == null && store.IsKeyEntry(name))
+                {
+                    alias = name;
+                }
+            }
+            X509CertificateEntry[] chainEntries = store.GetCertificateChain(alias);
+            Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[chainEntries.Length];
+            for (int i = 0; i < chain.Length; i++)
+            {
+                chain[i] = chainEntries[i].Certificate;
+            }
+
+            PdfReader reader = new PdfReader(inputFileName);
+            try
+            {
+                using (FileStream outputStream = File.Create(outputFileName))
+                {
+                    PdfStamper stamper = PdfStamper.CreateSignature(reader, outputStream, '\0');
+                    PdfSignatureAppearance appearance = stamper.SignatureAppearance;
+                    appearance.SetCrypto(store.GetKey(alias).Key, chain, null, PdfSignatureAppearance.WincerSigned);
+                    appearance.Reason = signReason;
+                    appearance.Contact = signContact;
+                    appearance.Location = signLocation;
+                    if (displaySignature)
+                    {
+                        appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(signLLX, signLLY, signRUX, signRUY), signPage, null);
+                    }
+                    stamper.Close();
+                }
+            }
+            finally
+            {
+                reader.Close();
+            }
+        }
+
         // Placeholder: set the application's own entropy bytes. Changing them makes existing encrypted settings unreadable.
         private static readonly byte[] ADITIONALENTROPY = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
         private const string ENCRYPTED_PREFIX = "ENCRYPTED=";
@@ -600,6 +655,71 @@ namespace Velsara.PdfWriter
             byte[] clearBytes = ProtectedData.Unprotect(encryptedBytes, ADITIONALENTROPY, DataProtectionScope.CurrentUser);
             string clear = Encoding.Unicode.GetString(clearBytes);
             return clear;
+        }
+
+        // IPdfUtil, the COM surface: each member hands on to the static method of its name.
+        bool IPdfUtil.PrintFile(string fileName, string printerName)
+        {
+            return PrintFile(fileName, printerName);
+        }
+
+        bool IPdfUtil.WaitForFile(string path, int timeoutMilliseconds)
+        {
+            return WaitForFile(path, timeoutMilliseconds);
+        }
+
+        string IPdfUtil.GetPrinterAppFolder(string printerName)
+        {
+            return GetPrinterAppFolder(printerName);
+        }
+
+        string IPdfUtil.GetPrinterVersion(string printerName)
+        {
+            return GetPrinterVersion(printerName);
+        }
+
+        string IPdfUtil.DefaultPrinterName
+        {
+            get { return DefaultPrinterName; }
+        }
+
+        void IPdfUtil.Merge(string[] inputFileNames, string outputFileName, string printerName, int timeoutMilliseconds)
+        {
+            Merge(inputFileNames, outputFileName, printerName, timeoutMilliseconds);
+        }
+
+        object[] IPdfUtil.GetCompatiblePrinters()
+        {
+            return Array.ConvertAll<string, object>(GetCompatiblePrinters(), printerName => printerName);
+        }
+
+        void IPdfUtil.SignPdf(string printerName, string inputFileName, string outputFileName, string certificateFileName,
+                string certificatePassword, string signReason, string signContact, string signLocation, bool displaySignature,
+                float signLLX, float signLLY, float signRUX, float signRUY, int signPage)
+        {
+            SignPdf(printerName, inputFileName, outputFileName, certificateFileName, certificatePassword, signReason, signContact,
+                signLocation, displaySignature, signLLX, signLLY, signRUX, signRUY, signPage);
+        }
+
+        string IPdfUtil.EncryptSetting(string input)
+        {
+            return EncryptSetting(input);
+        }
+
+        string IPdfUtil.DecryptSetting(string input)
+        {
+            return DecryptSetting(input);
+        }
+
+        /// <summary>
+        /// printerSelection is a PrinterSelection name, case ignored.
+        /// </summary>
+        void IPdfUtil.PrintPdf(string pdfFileName, string printerSelection, string printToPrinterName, string pdfPrinterName,
+                bool showProgress, int bitsPerPixel, string documentName, int maxResolution, int firstPage, int lastPage,
+                int timeoutMilliseconds)
+        {
+            PrintPdf(pdfFileName, (PrinterSelection)Enum.Parse(typeof(PrinterSelection), printerSelection, true), printToPrinterName,
+                pdfPrinterName, showProgress, bitsPerPixel, documentName, maxResolution, firstPage, lastPage, timeoutMilliseconds);
         }
     }
 }
