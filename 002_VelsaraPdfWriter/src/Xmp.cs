@@ -129,6 +129,7 @@ namespace Velsara.PdfWriter
                       if (CompareData(b, termString))
                     {
                         writer.Write(b, 0, termString.Length);
+                        reader.BaseStream.Seek(-(r - termString.Length), SeekOrigin.Current);
                         // Pads with spaces after </x:xmpmeta> to make up for shorter values. When
                         // the values grew, this skips the same number of following bytes instead.
                         // Either way the total length and every later byte offset stay unchanged,
@@ -137,7 +138,6 @@ namespace Velsara.PdfWriter
                         {
                             for (int i = 0; i < -lengthDiff; i++)
                                 writer.Write(' ');
-                            reader.BaseStream.Seek(-(r - termString.Length), SeekOrigin.Current);
                             // Setting skip to 1 drops the '<' held in buf, because it was already
                             // written as part of termString.
                             skip = 1;

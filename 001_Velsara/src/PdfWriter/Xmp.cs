@@ -137,6 +137,7 @@ namespace Velsara.PdfWriter
                     else if (CompareData(buf, sEnd))
                     {
 						destWriter.Write(buf, 0, sEnd.Length);
+                        srcReader.BaseStream.Seek(-(read - sEnd.Length), SeekOrigin.Current);
                         // When the output has shrunk, it is padded with spaces to the source
                         // length so later byte offsets in the PDF stay unchanged. Example: old
                         // title 10 bytes, new 4 bytes gives diff -6, so 6 spaces are written.
@@ -146,7 +147,6 @@ namespace Velsara.PdfWriter
                             {
                                 destWriter.Write(' ');
                             }
-                            srcReader.BaseStream.Seek(-(read - sEnd.Length), SeekOrigin.Current);
                             i = 1;
                         }
                         else
