@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -63,6 +64,7 @@ namespace Velsara.Tests
             Assert.Equal("VELSARA", PdfUtil.GetRegistrySetting("Port", Printer.Name));
             Assert.Equal("", PdfUtil.GetRegistrySetting("Port", "No such printer"));
             Assert.Equal("4.2.0.17", PdfUtil.GetPrinterVersion(Printer.Name));
+            Assert.Contains("Unable to determine the application folder of the printer", Assert.Throws<Exception>(() => PdfUtil.GetPrinterVersion("No such printer")).Message);
             string[] printers = PdfUtil.GetCompatiblePrinters();
             Assert.Contains(Printer.Name, printers, StringComparer.OrdinalIgnoreCase);
             Assert.DoesNotContain(other, printers, StringComparer.OrdinalIgnoreCase);
@@ -78,21 +80,18 @@ namespace Velsara.Tests
             Exception bits = Assert.Throws<Exception>(() => PdfUtil.PrintPdf(pdf, PdfUtil.PrinterSelection.UseDefault, "", Printer.Name, false, 16, "Doc", 300, 1, 0, 60000));
             Assert.Contains("cannot use 16 bits per pixel", bits.Message);
 
-            string temp = Printer.NewFolder();
-            string oldTemp = Environment.GetEnvironmentVariable("TMPDIR");
-            Environment.SetEnvironmentVariable("TMPDIR", temp);
-            try
-            {
-                // Debian's Ghostscript has no mswinpr2 (Windows printing) device.
-                Exception failed = Assert.Throws<Exception>(() => PdfUtil.PrintPdf(pdf, PdfUtil.PrinterSelection.Specific, "Office", Printer.Name, false, 24, "Doc", 300, 1, 0, 60000));
-                Assert.Contains("An error occured while running Ghostscript. Details:", failed.Message);
-                Assert.Contains("mswinpr2", failed.Message);
-                Assert.Empty(Directory.GetFiles(temp));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TMPDIR", oldTemp);
-            }
+            string[] tempFiles = Directory.GetFiles(Path.GetTempPath());
+            // Debian's Ghostscript has no mswinpr2 (Windows printing) device.
+            Exception failed = Assert.Throws<Exception>(() => PdfUtil.PrintPdf(pdf, PdfUtil.PrinterSelection.Specific, "Office", Printer.Name, false, 24, "Doc", 300, 1, 0, 60000));
+            Assert.Contains("An error occured while running Ghostscript. Details:", failed.Message);
+            Assert.Contains("mswinpr2", failed.Message);
+            Assert.Equal(tempFiles, Directory.GetFiles(Path.GetTempPath()));
+        }
+
+        [Fact]
+        public void PrintFileFailsOnAMissingFile()
+        {
+            Assert.Throws<Win32Exception>(() => PdfUtil.PrintFile(Path.Combine(_folder, "missing.pdf"), Printer.Name));
         }
 
         [Fact]
