@@ -99,6 +99,13 @@ namespace Velsara.Tests
         }
 
         [Fact]
+        public void PostScriptStringsEscapeTheirBytes()
+        {
+            Assert.Equal("(a\\(b\\)\\\\ \\303\\274\\012)", PdfInternal.PostScript.EncodePostscript("a(b)\\ \u00FC\n", false));
+            Assert.Equal("<41C3BC29>", PdfInternal.PostScript.EncodePostscript("A\u00FC)", true));
+        }
+
+        [Fact]
         public void MacrosAndTheCounterOfAPrinter()
         {
             string printer = "Counter " + Guid.NewGuid().ToString("N");
