@@ -62,8 +62,7 @@ namespace Velsara.PdfWriter
         public string DetectConverter(string printerName)
         {
             string gsExe;
-            int gsMajor, gsMinor;
-            if (Ghostscript.GetGhostscriptExecutable(PdfUtil.GetPrinterAppFolder(printerName), out gsExe, out gsMajor, out gsMinor))
+            if (FindPrinterGhostscript(printerName, out gsExe))
             {
                 return "ghostscript";
             }
@@ -362,14 +361,22 @@ namespace Velsara.PdfWriter
         }
 
         /// <summary>
-        /// Runs the Ghostscript of the printer, as Merge finds it, with the arguments in an arg
+        /// The Ghostscript in the printer's application folder, as Merge finds it.
+        /// </summary>
+        private static bool FindPrinterGhostscript(string printerName, out string gsExe)
+        {
+            int gsMajor, gsMinor;
+            return Ghostscript.GetGhostscriptExecutable(PdfUtil.GetPrinterAppFolder(printerName), out gsExe, out gsMajor, out gsMinor);
+        }
+
+        /// <summary>
+        /// Runs the Ghostscript of the printer with the arguments in an arg
         /// file in argFolder, and returns what it printed.
         /// </summary>
         private static string RunGhostscript(string printerName, string argFolder, string operation, int timeoutMilliseconds, params string[] arguments)
         {
             string gsExe;
-            int gsMajor, gsMinor;
-            if (!Ghostscript.GetGhostscriptExecutable(PdfUtil.GetPrinterAppFolder(printerName), out gsExe, out gsMajor, out gsMinor))
+            if (!FindPrinterGhostscript(printerName, out gsExe))
             {
                 throw new Exception("Unable to locate Ghostscript. Reinstalling the PDF Printer may resolve this problem.");
             }
