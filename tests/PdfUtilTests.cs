@@ -39,6 +39,13 @@ namespace Velsara.Tests
             PrinterInstallation.Install(Path.Combine(_folder, "bare"), bare, "VELSARA", false);
             Exception noGhostscript = Assert.Throws<Exception>(() => PdfUtil.Merge(new[] { first }, "out.pdf", bare, 60000));
             Assert.StartsWith("Unable to locate Ghostscript", noGhostscript.Message);
+
+            string corrupt = Path.Combine(_folder, "corrupt.pdf");
+            File.WriteAllText(corrupt, "velsara_not_a_pdf\n");
+            string output = Path.Combine(_folder, "merged.pdf");
+            Exception failed = Assert.Throws<Exception>(() => PdfUtil.Merge(new[] { first, corrupt }, output, Printer.Name, 60000));
+            Assert.Contains("velsara_not_a_pdf", failed.InnerException.Message);
+            Assert.False(File.Exists(output));
         }
 
         [Fact]
@@ -52,6 +59,11 @@ namespace Velsara.Tests
             string start = Encoding.ASCII.GetString(File.ReadAllBytes(output).Take(1024).ToArray());
             Assert.Contains("/Linearized", start);
             Assert.Contains("Two", Printer.PdfText(output, 2));
+
+            string corrupt = Path.Combine(_folder, "corrupt.pdf");
+            File.WriteAllText(corrupt, "velsara_not_a_pdf\n");
+            Exception failed = Assert.Throws<Exception>(() => PdfUtil.Linearize(corrupt, Path.Combine(_folder, "failed.pdf"), Printer.Name));
+            Assert.Contains("velsara_not_a_pdf", failed.InnerException.Message);
         }
 
         [Fact]

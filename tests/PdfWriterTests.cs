@@ -113,6 +113,9 @@ namespace Velsara.Tests
             Assert.Contains("<dc:creator><rdf:Seq><rdf:li>" + author + "</rdf:li>", xmp);
             Assert.Contains("<dc:description><rdf:Seq><rdf:li>" + subject + "</rdf:li>", xmp);
             Assert.EndsWith("<?xpacket end='w'?>\nendstream\nendobj\n%%EOF\n", xmp);
+            string internalCopy = Path.Combine(_folder, "out001.pdf");
+            new Velsara.PdfWriter.Xmp().Patch(source, internalCopy, title, author, keywords, tool, subject, producer);
+            Assert.Equal(File.ReadAllBytes(patched), File.ReadAllBytes(internalCopy));
         }
 
         [Fact]

@@ -71,7 +71,7 @@ namespace Velsara.PdfWriter
                         {
                             fs.Seek(dummyBytes, SeekOrigin.Begin);
                             fs.Write(WriteData[b], 0, 100);
-                            fs.Flush();
+                            fs.Flush(true);
                         }
                         dummyBytes += 100;
                     }
@@ -83,7 +83,7 @@ namespace Velsara.PdfWriter
                     {
                         fs.Seek(dummyBytes, SeekOrigin.Begin);
                         fs.Write(WriteData[b], 0, fileLen - dummyBytes);
-                        fs.Flush();
+                        fs.Flush(true);
                     }
                     fs.Close();
 
@@ -395,6 +395,11 @@ namespace Velsara.PdfWriter
             StringBuilder shortPath = new StringBuilder((int)fileLength);
 
             uint test = GetShortPathName(longName, shortPath, fileLength);
+            if (test > fileLength)
+            {
+                shortPath = new StringBuilder((int)test);
+                GetShortPathName(longName, shortPath, test);
+            }
             return shortPath.ToString();
         }
     }

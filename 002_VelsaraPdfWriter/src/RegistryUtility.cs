@@ -26,6 +26,9 @@ namespace Velsara.PdfWriter
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern int RegQueryValueEx(UIntPtr hKey, string lpValueName, Int32 lpReserved, out UInt32 lpType, StringBuilder lpData, ref Int32 lpcbData);
 
+        [DllImport("advapi32.dll")]
+        private static extern int RegCloseKey(UIntPtr hKey);
+
         private static UIntPtr HKEY_CURRENT_USER = new UIntPtr(0x80000001u);
         private static UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(0x80000002u);
 
@@ -90,9 +93,11 @@ namespace Velsara.PdfWriter
                 UInt32 lpType;
                 // Value data is read into a buffer of 2048 characters.
                 StringBuilder lpData = new StringBuilder(2048);
-                Int32 lpcbData = lpData.Capacity;
+                Int32 lpcbData = lpData.Capacity * 2;
 
-                if (RegQueryValueEx(hKey, valueName, 0, out lpType, lpData, ref lpcbData) == 0)
+                bool read = RegQueryValueEx(hKey, valueName, 0, out lpType, lpData, ref lpcbData) == 0;
+                RegCloseKey(hKey);
+                if (read)
                 {
                     return lpData.ToString();
                 }

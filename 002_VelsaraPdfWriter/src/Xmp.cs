@@ -16,8 +16,8 @@ namespace Velsara.PdfWriter
         /// </summary>
         public void Patch(string srcFilePath, string destFilePath, string newTitle, string newAuthor, string newKeywords, string newCreatorTool, string newSubject, string newProducer)
         {
-            BinaryReader reader = new BinaryReader(File.Open(srcFilePath, FileMode.Open, FileAccess.Read));
-            BinaryWriter writer = new BinaryWriter(File.Create(destFilePath));
+            using BinaryReader reader = new BinaryReader(File.Open(srcFilePath, FileMode.Open, FileAccess.Read));
+            using BinaryWriter writer = new BinaryWriter(File.Create(destFilePath));
             byte[] buf = new byte[1];
             byte[] b = new byte[1000];
             long skip = 0;

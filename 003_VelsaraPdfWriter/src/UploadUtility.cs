@@ -79,8 +79,14 @@ namespace Velsara.PdfWriter
             conn.Password = password;
 
             conn.Connect();
-            conn.UploadFile(localFile, remoteFile);
-            conn.Close(true);
+            try
+            {
+                conn.UploadFile(localFile, remoteFile);
+            }
+            finally
+            {
+                conn.Close(true);
+            }
         }
 
         private void UploadSFTP(string serverAddress,
@@ -151,8 +157,14 @@ namespace Velsara.PdfWriter
                 conn.ClientPrivateKeyPassphrase = privateKeyPassword;
 
             conn.Connect();
-            conn.UploadFile(localFile, remoteFile);
-            conn.Close(true);
+            try
+            {
+                conn.UploadFile(localFile, remoteFile);
+            }
+            finally
+            {
+                conn.Close(true);
+            }
         }
         #endregion // private functions
     }

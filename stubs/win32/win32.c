@@ -5,10 +5,11 @@
  * GetShortPathName: this file system keeps no 8.3 names, so the short path of an existing path is
  *   the path itself; a missing path fails (returns 0) as on Windows. Mono passes CharSet.Auto
  *   strings as UTF-8.
- * RegOpenKeyExW / RegQueryValueExW: read Mono's registry files. HKEY_LOCAL_MACHINE is the folder
- *   LocalMachine under MONO_REGISTRY_PATH (else /etc/mono/registry), HKEY_CURRENT_USER is
- *   ~/.mono/registry/CurrentUser; a key is a folder of lower-cased names, its string values are
- *   in its values.xml.
+ * RegOpenKeyExW / RegQueryValueExW / RegCloseKey: read Mono's registry files. HKEY_LOCAL_MACHINE
+ *   is the folder LocalMachine under MONO_REGISTRY_PATH (else /etc/mono/registry),
+ *   HKEY_CURRENT_USER is ~/.mono/registry/CurrentUser; a key is a folder of lower-cased names,
+ *   its string values are in its values.xml. An open key is its folder's path, which
+ *   RegCloseKey frees.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -184,4 +185,11 @@ int RegQueryValueExW(uintptr_t key, const uint16_t *valueName, int32_t reserved,
     free(wanted);
     free(xml);
     return status;
+}
+
+/* Frees the key that RegOpenKeyExW handed out. */
+int RegCloseKey(uintptr_t key)
+{
+    free((void *)key);
+    return ERROR_SUCCESS;
 }

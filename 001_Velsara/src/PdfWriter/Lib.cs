@@ -345,7 +345,12 @@ namespace Velsara.PdfWriter
         {
             uint bufSize = 256;
             StringBuilder shortNameBuffer = new StringBuilder((int)bufSize);
-            Lib.GetShortPathName(longName, shortNameBuffer, bufSize);
+            uint needed = Lib.GetShortPathName(longName, shortNameBuffer, bufSize);
+            if (needed > bufSize)
+            {
+                shortNameBuffer = new StringBuilder((int)needed);
+                Lib.GetShortPathName(longName, shortNameBuffer, needed);
+            }
 
             return shortNameBuffer.ToString();
         }

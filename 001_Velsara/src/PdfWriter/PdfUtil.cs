@@ -21,7 +21,7 @@ namespace Velsara.PdfWriter
         public static bool PrintFile(string fileName, string printerName)
         {
             // Prepare process object
-            Process p = new Process();
+            using Process p = new Process();
             
             // Setup for PrintTo verb
             p.StartInfo.FileName = fileName;
@@ -185,9 +185,11 @@ namespace Velsara.PdfWriter
                 RunGSPS.WorkingDirectory = Path.GetDirectoryName(gsExe);
 
                 // Execute
-                Process process = Process.Start(RunGSPS);
+                using Process process = Process.Start(RunGSPS);
                 if (!process.WaitForExit(timeoutMilliseconds))
                 {
+                    process.Kill();
+                    process.WaitForExit();
                     throw new TimeoutException(string.Format("Print PDF operation timed out after {0} milliseconds.", timeoutMilliseconds));
                 }
                 // Check for abnormal termination
@@ -281,6 +283,7 @@ namespace Velsara.PdfWriter
             if (rk != null)
             {
                 printerSetting = rk.GetValue(settingName, "").ToString();
+                rk.Close();
             }
             return printerSetting;
         }
@@ -399,10 +402,16 @@ namespace Velsara.PdfWriter
                 RunGSPS.WorkingDirectory = Path.GetDirectoryName(gsExe);
 
                 // Execute
-                Process process = Process.Start(RunGSPS);
+                using Process process = Process.Start(RunGSPS);
                 if (!process.WaitForExit(timeoutMilliseconds))
                 {
+                    process.Kill();
+                    process.WaitForExit();
                     throw new TimeoutException(string.Format("Merge operation timed out after {0} milliseconds.", timeoutMilliseconds));
+                }
+                if (process.ExitCode != 0)
+                {
+                    throw new Exception("An error occured while running Ghostscript. Details: " + File.ReadAllText(communicationFileName));
                 }
                 File.Copy(gsOutputFileName, outputFileName, true);
             }
@@ -497,10 +506,16 @@ namespace Velsara.PdfWriter
                 RunGSPS.WindowStyle = ProcessWindowStyle.Hidden;
                 RunGSPS.WorkingDirectory = Path.GetDirectoryName(gsExe);
 
-                Process process = Process.Start(RunGSPS);
+                using Process process = Process.Start(RunGSPS);
                 if (!process.WaitForExit(timeoutMilliseconds))
                 {
+                    process.Kill();
+                    process.WaitForExit();
                     throw new TimeoutException(string.Format("Linearize operation timed out after {0} milliseconds.", timeoutMilliseconds));
+                }
+                if (process.ExitCode != 0)
+                {
+                    throw new Exception("An error occured while running Ghostscript. Details: " + File.ReadAllText(communicationFileName));
                 }
             }
             catch (Exception ex)
@@ -545,12 +560,17 @@ namespace Velsara.PdfWriter
                     portValue = rk2.GetValue("Port").ToString();
                 }
                 catch (NullReferenceException) { } // thrown if the port value is not present in registry
+                if (rk2 != null)
+                {
+                    rk2.Close();
+                }
                 if (portValue == "VELSARA")
                 {
                     availablePrinters.Add(printerName);
                 }
             }
 
+            rk.Close();
             return availablePrinters.ToArray();
         }
 

@@ -14,6 +14,9 @@ namespace Velsara.PdfWriter
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern int RegQueryValueEx(nuint hKey, string lpValueName, int lpReserved, out uint lpType, StringBuilder lpData, ref int lpcbData);
 
+        [DllImport("advapi32.dll")]
+        private static extern int RegCloseKey(nuint hKey);
+
         private static nuint HKEY_CURRENT_USER = unchecked((nuint)0x80000001);
         private static nuint HKEY_LOCAL_MACHINE = unchecked((nuint)0x80000002);
 
@@ -76,9 +79,11 @@ namespace Velsara.PdfWriter
             if (RegOpenKeyEx(regRootKey, subKey, 0, accessSettings, out k) == 0)
             {
                 StringBuilder value = new StringBuilder(2048);
-                int valueLen = value.Capacity;
+                int valueLen = value.Capacity * 2;
                 uint type;
-                if (RegQueryValueEx(k, valueName, 0, out type, value, ref valueLen) == 0)
+                bool read = RegQueryValueEx(k, valueName, 0, out type, value, ref valueLen) == 0;
+                RegCloseKey(k);
+                if (read)
                 {
                     return value.ToString();
                 }

@@ -18,8 +18,8 @@ namespace Velsara.PdfWriter
         public void Patch(string srcFilePath, string destFilePath, string newTitle, string newAuthor, 
             string newKeywords, string newCreatorTool, string newSubject, string newProducer)
         {
-            BinaryReader srcReader = new BinaryReader(File.Open(srcFilePath, FileMode.Open, FileAccess.Read));
-            BinaryWriter destWriter = new BinaryWriter(File.Create(destFilePath));
+            using BinaryReader srcReader = new BinaryReader(File.Open(srcFilePath, FileMode.Open, FileAccess.Read));
+            using BinaryWriter destWriter = new BinaryWriter(File.Create(destFilePath));
             byte[] b = new byte[1]; // byte holder
             // Every marker string must fit in this read-ahead, and the longest one does.
             byte[] buf = new byte[1000]; // read ahead buffer
