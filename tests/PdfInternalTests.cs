@@ -120,7 +120,7 @@ namespace Velsara.Tests
         [Fact]
         public void ExecuteReturnsTheExitCodeOrTheProcessId()
         {
-            Assert.Equal(3, _pdf.Execute("sh", "-c \"exit 3\"", false, true, _folder, "Hidden", true, "BelowNormal"));
+            Assert.Equal(3, _pdf.Execute("sh", "-c \"sleep 1; exit 3\"", false, true, _folder, "Hidden", true, "BelowNormal"));
             Assert.True(_pdf.Execute("sh", "-c \"exit 0\"", false, true, "", "", false, "") > 0);
         }
 
