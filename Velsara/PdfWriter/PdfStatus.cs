@@ -37,25 +37,25 @@ namespace Velsara.PdfWriter {
         public void Load(string fileName) {
             // The file's encoding is detected first so that MessageText and file names decode
             // correctly.
-            Encoding Format = PdfInternal.Configuration.DetectIniEncoding(fileName);
-            Velsara.Configuration.ConfigurationFile PutFile = new Velsara.Configuration.ConfigurationFile();
-            PutFile.FileName = fileName;
-            PutFile.Encoding = Format;
-            PutFile.Load();
+            Encoding encoding = PdfInternal.Configuration.DetectIniEncoding(fileName);
+            Velsara.Configuration.ConfigurationFile statusFile = new Velsara.Configuration.ConfigurationFile();
+            statusFile.FileName = fileName;
+            statusFile.Encoding = encoding;
+            statusFile.Load();
 
             // Missing keys leave counts at 0 and the text empty.
-            Errors = PutFile.ReadSetting("Status", "Errors", 0);
-            FileCount = PutFile.ReadSetting("Status", "FileCount", 0);
-            PageCount = PutFile.ReadSetting("Status", "PageCount", 0);
-            MessageCode = PutFile.ReadSetting("Status", "MessageCode", 0);
-            MessageText = PutFile.ReadSetting("Status", "MessageText", "");
+            Errors = statusFile.ReadSetting("Status", "Errors", 0);
+            FileCount = statusFile.ReadSetting("Status", "FileCount", 0);
+            PageCount = statusFile.ReadSetting("Status", "PageCount", 0);
+            MessageCode = statusFile.ReadSetting("Status", "MessageCode", 0);
+            MessageText = statusFile.ReadSetting("Status", "MessageText", "");
 
             string s;
             int i = 0;
             // Keys are numbered from File1 because of the pre-increment. Reading stops at the
             // first missing or empty entry, so entries after a gap are not read. The list is not
             // checked against FileCount.
-            while ((s = PutFile.ReadSetting("Files", string.Format(System.Globalization.CultureInfo.InvariantCulture, "File{0}", ++i), "")) != "") {
+            while ((s = statusFile.ReadSetting("Files", string.Format(System.Globalization.CultureInfo.InvariantCulture, "File{0}", ++i), "")) != "") {
                 _Files.Add(s);
             }
 
