@@ -36,9 +36,7 @@ namespace Velsara.PdfWriter
             {
                 p.WaitForExit();
 
-                int exitCode = p.ExitCode;
-                bool printedOk = exitCode == 0;
-                return printedOk;
+                return p.ExitCode == 0;
             }
             catch (Exception)
             {
@@ -233,7 +231,7 @@ namespace Velsara.PdfWriter
         {
             // Wait for output file creation...
             DateTime startDateTime = DateTime.Now;
-            while(DateTime.Now - startDateTime < new TimeSpan(0, 0, 0, 0, (int)timeoutMilliseconds)
+            while(DateTime.Now - startDateTime < new TimeSpan(0, 0, 0, 0, timeoutMilliseconds)
                 && !File.Exists(path))
             {
                 // Give the thread some time
@@ -257,12 +255,10 @@ namespace Velsara.PdfWriter
                         // Give the thread some time
                         Thread.Sleep(100);
                     }
-                } while (inUse && (DateTime.Now - startDateTime < new TimeSpan(0, 0, 0, 0, (int)timeoutMilliseconds) && File.Exists(path)));
+                } while (inUse && (DateTime.Now - startDateTime < new TimeSpan(0, 0, 0, 0, timeoutMilliseconds) && File.Exists(path)));
             }
 
-            bool fileOK = File.Exists(path) && !inUse;
-
-            return fileOK;
+            return File.Exists(path) && !inUse;
         }
 
         /// <summary>
@@ -301,7 +297,7 @@ namespace Velsara.PdfWriter
                 throw new Exception(string.Format(CultureInfo.CurrentCulture, "Unable to determine the application folder of the printer '{0}'. Reinstalling the printer using the setup program may fix the problem.", printerName));
             }
 
-            appFolderPath = appFolderPath.TrimEnd(new char[1] { '\\' });
+            appFolderPath = appFolderPath.TrimEnd('\\');
             appFolderPath += "\\gui.exe";
 
             FileVersionInfo fileVersion = null;
@@ -334,7 +330,7 @@ namespace Velsara.PdfWriter
         {
             get
             {
-                return "VELSARA PDF Printer";
+                return Custom.PRINTERNAME;
             }
         }
 
@@ -564,7 +560,7 @@ namespace Velsara.PdfWriter
                 {
                     rk2.Close();
                 }
-                if (portValue == "VELSARA")
+                if (portValue == Custom.PORT)
                 {
                     availablePrinters.Add(printerName);
                 }
@@ -643,8 +639,7 @@ namespace Velsara.PdfWriter
 
             byte[] clearBytes = Encoding.Unicode.GetBytes(input);
             byte[] encryptedBytes = ProtectedData.Protect(clearBytes, ADITIONALENTROPY, DataProtectionScope.CurrentUser);
-            string encryptedHex = ENCRYPTED_PREFIX + Convert.ToBase64String(encryptedBytes);
-            return encryptedHex;
+            return ENCRYPTED_PREFIX + Convert.ToBase64String(encryptedBytes);
         }
 
         /// <summary>
@@ -673,8 +668,7 @@ namespace Velsara.PdfWriter
 
             byte[] encryptedBytes = Convert.FromBase64String(input);
             byte[] clearBytes = ProtectedData.Unprotect(encryptedBytes, ADITIONALENTROPY, DataProtectionScope.CurrentUser);
-            string clear = Encoding.Unicode.GetString(clearBytes);
-            return clear;
+            return Encoding.Unicode.GetString(clearBytes);
         }
 
         // IPdfUtil, the COM surface: each member hands on to the static method of its name.
