@@ -45,7 +45,7 @@ namespace Velsara.PdfWriter
                     // The file length is taken once up front. All later writes and the verify step
                     // measure against this value.
                     int fileLen = (int)fs.Length;
-                    int dummyBytes = 0;
+                    int offset = 0;
 
                     Byte[][] WriteData =
                     {
@@ -63,17 +63,17 @@ namespace Velsara.PdfWriter
                     int b;
                     // Each block gets all three patterns at the same offset before the loop moves
                     // on, flushing after every pattern. For a 250-byte file, the loop covers
-                    // offsets 0 and 100, because it stops once dummyBytes reaches 150.
-                    while (dummyBytes < (fileLen - 100))
+                    // offsets 0 and 100, because it stops once offset is no longer below 150.
+                    while (offset < (fileLen - 100))
                     {
                         rnd.NextBytes(WriteData[0]);
                         for (b = 0; b < WriteData.Length; b++)
                         {
-                            fs.Seek(dummyBytes, SeekOrigin.Begin);
+                            fs.Seek(offset, SeekOrigin.Begin);
                             fs.Write(WriteData[b], 0, 100);
                             fs.Flush(true);
                         }
-                        dummyBytes += 100;
+                        offset += 100;
                     }
 
                     // Writes the last, possibly short block. In the 250-byte example, 50 bytes go
@@ -81,8 +81,8 @@ namespace Velsara.PdfWriter
                     rnd.NextBytes(WriteData[0]);
                     for (b = 0; b < WriteData.Length; b++)
                     {
-                        fs.Seek(dummyBytes, SeekOrigin.Begin);
-                        fs.Write(WriteData[b], 0, fileLen - dummyBytes);
+                        fs.Seek(offset, SeekOrigin.Begin);
+                        fs.Write(WriteData[b], 0, fileLen - offset);
                         fs.Flush(true);
                     }
                     fs.Close();
@@ -391,14 +391,14 @@ namespace Velsara.PdfWriter
         {
             // The buffer holds 256 characters, and the API counts the terminating null within that
             // size.
-            uint fileLength = 256;
-            StringBuilder shortPath = new StringBuilder((int)fileLength);
+            uint bufferSize = 256;
+            StringBuilder shortPath = new StringBuilder((int)bufferSize);
 
-            uint test = GetShortPathName(longName, shortPath, fileLength);
-            if (test > fileLength)
+            uint needed = GetShortPathName(longName, shortPath, bufferSize);
+            if (needed > bufferSize)
             {
-                shortPath = new StringBuilder((int)test);
-                GetShortPathName(longName, shortPath, test);
+                shortPath = new StringBuilder((int)needed);
+                GetShortPathName(longName, shortPath, needed);
             }
             return shortPath.ToString();
         }

@@ -117,10 +117,10 @@ namespace Velsara.PdfWriter
         public string CalculateMd5Hash(string input)
         {
             MD5 md5 = new MD5CryptoServiceProvider();
-            byte[] asciiBytes = ASCIIEncoding.UTF8.GetBytes(input);
-            asciiBytes = md5.ComputeHash(asciiBytes);
+            byte[] bytes = Encoding.UTF8.GetBytes(input);
+            bytes = md5.ComputeHash(bytes);
             StringBuilder hashHex = new StringBuilder();
-            foreach (byte b in asciiBytes)
+            foreach (byte b in bytes)
             {
                 hashHex.Append(b.ToString("x2").ToLower());
             }
