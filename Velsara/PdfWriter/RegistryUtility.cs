@@ -75,14 +75,14 @@ namespace Velsara.PdfWriter
                 accessSettings = KEY_QUERY_VALUE;
             }
             
-            nuint k;
-            if (RegOpenKeyEx(regRootKey, subKey, 0, accessSettings, out k) == 0)
+            nuint hKey;
+            if (RegOpenKeyEx(regRootKey, subKey, 0, accessSettings, out hKey) == 0)
             {
                 StringBuilder value = new StringBuilder(2048);
                 int valueLen = value.Capacity * 2;
                 uint type;
-                bool read = RegQueryValueEx(k, valueName, 0, out type, value, ref valueLen) == 0;
-                RegCloseKey(k);
+                bool read = RegQueryValueEx(hKey, valueName, 0, out type, value, ref valueLen) == 0;
+                RegCloseKey(hKey);
                 if (read)
                 {
                     return value.ToString();
