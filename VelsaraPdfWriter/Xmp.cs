@@ -23,13 +23,13 @@ namespace Velsara.PdfWriter
             long skip = 0;
             int lengthDiff = 0;
 
-            char c = '<';
+            char limitingTag = '<';
             while (reader.Read(buf, 0, 1) != 0)
             {
                 // While skip is negative, original value bytes are dropped until the next
-                // terminator c. That is '<' for element values and '\'' for the Producer
+                // limitingTag. That is '<' for element values and '\'' for the Producer
                 // attribute.
-                if (skip < 0 && buf[0] == c)
+                if (skip < 0 && buf[0] == limitingTag)
                     skip = 0;
 
                 if (buf[0] == '<')
@@ -56,7 +56,7 @@ namespace Velsara.PdfWriter
                         byte[] text = utf8.GetBytes(newTitle);
                         writer.Write(text);
                         reader.BaseStream.Seek(-(r - dcTitle.Length), SeekOrigin.Current);
-                        c = '<';
+                        limitingTag = '<';
                         // lengthDiff tracks output length minus input length. The +1 offsets the
                         // '<' that was already copied with the tag but is still decremented once
                         // below when skip is -1.
@@ -69,7 +69,7 @@ namespace Velsara.PdfWriter
                         byte[] text = utf8.GetBytes(newAuthor);
                         writer.Write(text);
                         reader.BaseStream.Seek(-(r - dcCreator.Length), SeekOrigin.Current);
-                        c = '<';
+                        limitingTag = '<';
                         lengthDiff += text.Length + 1;
                         skip = -1;
                     }
@@ -79,7 +79,7 @@ namespace Velsara.PdfWriter
                         byte[] text = utf8.GetBytes(newProducer);
                         writer.Write(text);
                         reader.BaseStream.Seek(-(r - pdfProducer.Length), SeekOrigin.Current);
-                        c = '<';
+                        limitingTag = '<';
                         lengthDiff += text.Length + 1;
                         skip = -1;
                     }
@@ -91,7 +91,7 @@ namespace Velsara.PdfWriter
                         reader.BaseStream.Seek(-(r - pdfProducer2.Length), SeekOrigin.Current);
                         // The Producer attribute value ends at the closing quote rather than at
                         // the next tag.
-                        c = '\'';
+                        limitingTag = '\'';
                         lengthDiff += text.Length + 1;
                         skip = -1;
                     }
@@ -101,7 +101,7 @@ namespace Velsara.PdfWriter
                         byte[] text = utf8.GetBytes(newKeywords);
                         writer.Write(text);
                         reader.BaseStream.Seek(-(r - pdfKeywords.Length), SeekOrigin.Current);
-                        c = '<';
+                        limitingTag = '<';
                         lengthDiff += text.Length + 1;
                         skip = -1;
                     }
@@ -111,7 +111,7 @@ namespace Velsara.PdfWriter
                         byte[] text = utf8.GetBytes(newCreatorTool);
                         writer.Write(text);
                         reader.BaseStream.Seek(-(r - xmpCreatorTool.Length), SeekOrigin.Current);
-                        c = '<';
+                        limitingTag = '<';
                         lengthDiff += text.Length + 1;
                         skip = -1;
                     }
@@ -121,7 +121,7 @@ namespace Velsara.PdfWriter
                         byte[] text = utf8.GetBytes(newSubject);
                         writer.Write(text);
                         reader.BaseStream.Seek(-(r - dcDescription.Length), SeekOrigin.Current);
-                        c = '<';
+                        limitingTag = '<';
                         lengthDiff += text.Length + 1;
                         skip = -1;
                     }

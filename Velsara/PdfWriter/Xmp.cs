@@ -23,22 +23,22 @@ namespace Velsara.PdfWriter
             byte[] b = new byte[1]; // byte holder
             // Every marker string must fit in this read-ahead, and the longest one does.
             byte[] buf = new byte[1000]; // read ahead buffer
-            long i = 0;
+            long skip = 0;
             int diff = 0;
 
             char limitingTag = '<';
             
             while (srcReader.Read(b, 0, 1) != 0)
             {
-                // A negative i means the old value is being skipped. The limiting character ends
+                // A negative skip means the old value is being skipped. The limiting character ends
                 // the skip, and that character is copied.
-                if (i < 0 && b[0] == limitingTag)
+                if (skip < 0 && b[0] == limitingTag)
                 {
-                    i = 0;
+                    skip = 0;
                 }
                 if (b[0] == '<')
                 {
-                    i = 0;
+                    skip = 0;
                     // Steps back onto the '<' so buf starts with it.
                     srcReader.BaseStream.Seek(-1, SeekOrigin.Current);
                     int read = srcReader.Read(buf, 0, buf.Length);
@@ -68,7 +68,7 @@ namespace Velsara.PdfWriter
                         // decrement applied to this '<' byte below, since the byte was already
                         // written from buf.
                         diff += (bytes.Length + 1);
-                        i = -1;
+                        skip = -1;
                         
                     }
                     else if (CompareData(buf, sCreator))
@@ -79,7 +79,7 @@ namespace Velsara.PdfWriter
                         srcReader.BaseStream.Seek(-(read - sCreator.Length), SeekOrigin.Current);
                         limitingTag = '<';
                         diff += (bytes.Length + 1);
-                        i = -1;
+                        skip = -1;
                         
                     }
                     else if (CompareData(buf, sProducer))
@@ -90,7 +90,7 @@ namespace Velsara.PdfWriter
                         srcReader.BaseStream.Seek(-(read - sProducer.Length), SeekOrigin.Current);
                         limitingTag = '<';
                         diff += (bytes.Length + 1);
-                        i = -1;
+                        skip = -1;
                     }
                     else if (CompareData(buf, sProducerA))
                     {
@@ -102,7 +102,7 @@ namespace Velsara.PdfWriter
                         // than at the next tag.
                         limitingTag = '\'';
                         diff += (bytes.Length + 1);
-                        i = -1;
+                        skip = -1;
                     }
                     else if (CompareData(buf, sKeywords))
                     {
@@ -112,7 +112,7 @@ namespace Velsara.PdfWriter
                         srcReader.BaseStream.Seek(-(read - sKeywords.Length), SeekOrigin.Current);
                         limitingTag = '<';
                         diff += (bytes.Length + 1);
-                        i = -1;
+                        skip = -1;
                     }
                     else if (CompareData(buf, sCreatorTool))
                     {
@@ -122,7 +122,7 @@ namespace Velsara.PdfWriter
                         srcReader.BaseStream.Seek(-(read - sCreatorTool.Length), SeekOrigin.Current);
                         limitingTag = '<';
                         diff += (bytes.Length + 1);
-                        i = -1;
+                        skip = -1;
                     }
                     else if (CompareData(buf, sDescription))
                     {
@@ -132,7 +132,7 @@ namespace Velsara.PdfWriter
                         srcReader.BaseStream.Seek(-(read - sDescription.Length), SeekOrigin.Current);
                         limitingTag = '<';
                         diff += (bytes.Length + 1);
-                        i = -1;
+                        skip = -1;
                     }
                     else if (CompareData(buf, sEnd))
                     {
@@ -147,11 +147,11 @@ namespace Velsara.PdfWriter
                             {
                                 destWriter.Write(' ');
                             }
-                            i = 1;
+                            skip = 1;
                         }
                         else
                         {
-                            i = (diff + 1);
+                            skip = (diff + 1);
                         }                        
                     }
                     else
@@ -162,14 +162,14 @@ namespace Velsara.PdfWriter
                 }
 
                 //step forward data
-                if (i == 0)
+                if (skip == 0)
                 {
                     destWriter.Write(b[0]);
                 }
                 else
                 {
                     diff--;
-                    i--;
+                    skip--;
                 }
             }
             
