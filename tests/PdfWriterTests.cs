@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Velsara.Tests
 {
-    /// <summary>Part 002, the public VelsaraPdfWriter.</summary>
+    /// <summary>The public VelsaraPdfWriter.</summary>
     public class PdfWriterTests
     {
         private readonly Lib _lib = new Lib();

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Velsara.Tests
 {
-    /// <summary>Part 003 against an FTP server (Debian's python3-pyftpdlib) on this machine.</summary>
+    /// <summary>VelsaraPdfWriter.Upload against an FTP server (Debian's python3-pyftpdlib) on this machine.</summary>
     public class UploadTests : IDisposable
     {
         private readonly string _folder = Printer.NewFolder();
